@@ -16,9 +16,6 @@ namespace LanteTro
         public BARCODE_TYPE Type;
         public BARCODE_DIRECTION Direction;
         public Rectangle BoundRect;
-        /// <summary>
-        /// PageNo is not filled by LoadBarcodeResults, so it stays 0.
-        /// </summary>
         public int PageNo;
     };
 
@@ -304,11 +301,8 @@ namespace LanteTro
         [DllImport("BarcodeR.dll")]
         static extern int fScanBarcodeFromBitmap(IntPtr hReader, IntPtr hBitmap);
 
-        /// <summary>
-        /// The DIB handle is passed as a 32-bit int rather than an IntPtr.
-        /// </summary>
         [DllImport("BarcodeR.dll")]
-        static extern int fScanBarcodeFromHandle(IntPtr hReader, int  hDIB);
+        static extern int fScanBarcodeFromHandle(IntPtr hReader, IntPtr  hDIB);
 
 
         [DllImport("BarcodeR.dll")]
@@ -584,6 +578,8 @@ namespace LanteTro
                 // (10, 20) with size 100 x 30.
                 result.BoundRect = new Rectangle(nLeft, nTop, nRight - nLeft, nBottom - nTop);
 
+                result.PageNo = fGetBarcodePageNo(m_hReader, i);
+
                 Results.Add(result);
 
             }
@@ -626,7 +622,7 @@ namespace LanteTro
         /// The handle is passed straight to the native scan. This method neither frees it nor takes
         /// ownership of it.
         /// </summary>
-        public int ScanBarcodeFromHandle(int hDIB)
+        public int ScanBarcodeFromHandle(IntPtr hDIB)
         {
 
             int nBarcode = fScanBarcodeFromHandle(m_hReader, hDIB);
