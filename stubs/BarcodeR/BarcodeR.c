@@ -25,6 +25,7 @@
 /* The part of the GDI+ flat API (libgdiplus) used here; libgdiplus ships no header. */
 typedef struct { uint32_t version; void *debug_cb; int no_thread, no_codecs; } GdiplusStartupInput;
 typedef struct { int x, y, width, height; } GpRect;
+/* libgdiplus keeps private fields after BitmapData's public ones: "more" gives them room. */
 typedef struct { uint32_t width, height; int stride, format; uint8_t *scan0; uintptr_t reserved; char more[128]; } BitmapData;
 typedef struct { uint32_t a; uint16_t b, c; uint8_t d[8]; } GUID;
 int GdiplusStartup(uintptr_t *token, const GdiplusStartupInput *input, void *output);
