@@ -557,19 +557,15 @@ namespace LanteTro
                 fGetBarcodeString(m_hReader, i, 255, strBarcode);
                 result.Data = strBarcode.ToString();
 
-                // nType is reused here for the direction code and then again for the type code
-                // below.
-                int nType = fGetBarcodeDirection(m_hReader, i);
-                // Enum.ToObject does not check its input. A code with no named member stays as its
+                // The cast does not check its input. A code with no named member stays as its
                 // raw number. Because the direction values are single bits, a combined code such
                 // as 3 would appear as _LEFT2RIGHT | _RIGHT2LEFT rather than fail.
-                result.Direction = (BARCODE_DIRECTION)Enum.ToObject(typeof(BARCODE_DIRECTION), nType);
+                result.Direction = (BARCODE_DIRECTION)fGetBarcodeDirection(m_hReader, i);
 
-                nType = fGetBarcodeType(m_hReader, i);
                 // The type codes are not contiguous (for example _UPCA is 43 and _EAN13 is 12), so
                 // do not treat them as array indexes. An unlisted code passes through as its
                 // number.
-                result.Type = (BARCODE_TYPE)Enum.ToObject(typeof(BARCODE_TYPE), nType);
+                result.Type = (BARCODE_TYPE)fGetBarcodeType(m_hReader, i);
 
                 int nLeft, nTop, nRight, nBottom;
                 fGetBarcodePosition(m_hReader, i, out nLeft, out nTop, out nRight, out nBottom);
