@@ -302,7 +302,7 @@ namespace LanteTro
         static extern int fScanBarcodeFromBitmap(IntPtr hReader, IntPtr hBitmap);
 
         [DllImport("BarcodeR.dll")]
-        static extern int fScanBarcodeFromHandle(IntPtr hReader, IntPtr  hDIB);
+        static extern int fScanBarcodeFromHandle(IntPtr hReader, IntPtr hDIB);
 
 
         [DllImport("BarcodeR.dll")]
